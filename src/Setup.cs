@@ -104,7 +104,10 @@ internal static class Setup
     private static void Lnk(string path, string target, string args)
     {
         // Late-bound through the ProgID, so no COM interop reference is needed.
-        Type t = Type.GetTypeFromProgID("WScript.Shell");
+        Type t;
+        // Mono has no COM: the WScript.Shell class compiled into this program stands in.
+        try { t = Type.GetTypeFromProgID("WScript.Shell"); }
+        catch (NotImplementedException) { t = Type.GetType("WScript.Shell"); }
         object shell = Activator.CreateInstance(t);
         object sc = t.InvokeMember("CreateShortcut", System.Reflection.BindingFlags.InvokeMethod, null, shell, new object[] { path });
         Type s = sc.GetType();

@@ -67,11 +67,10 @@ public class SetupTests : IDisposable
     }
 
     // A value as Mono's registry stores it, or null.
-    private string Value(string key, string name)
+    private static string Value(string key, string name)
     {
         string f = Path.Combine(key, "values.xml");
-        if (!File.Exists(f)) return null;
-        return XDocument.Load(f).Root.Elements("value").Where(v => (string)v.Attribute("name") == name).Select(v => v.Value).FirstOrDefault();
+        return File.Exists(f) ? XDocument.Load(f).Root.Elements("value").Where(v => (string)v.Attribute("name") == name).Select(v => v.Value).FirstOrDefault() : null;
     }
 
     private string RunValue()

@@ -22,7 +22,8 @@ public class SetupTests : IDisposable
     private string DesktopLnk { get { return Path.Combine(home, "Desktop", "Evteno DAW.lnk"); } }
     // Mono maps SpecialFolder.Programs to "", so the Start shortcut lands in the working folder.
     private string StartLnk { get { return Path.Combine(work, "Evteno DAW.lnk"); } }
-    private string UKey { get { return Path.Combine(home, ".mono", "registry", "CurrentUser", "software", "microsoft", "windows", "currentversion", "uninstall", "evtenodaw"); } }
+    private string Keys { get { return Path.Combine(home, ".mono", "registry", "CurrentUser", "software", "microsoft", "windows", "currentversion"); } }
+    private string UKey { get { return Path.Combine(Keys, "uninstall", "evtenodaw"); } }
 
     public SetupTests()
     {
@@ -75,7 +76,7 @@ public class SetupTests : IDisposable
 
     private string RunValue()
     {
-        return Value(Path.Combine(Path.GetDirectoryName(Path.GetDirectoryName(UKey)), "run"), "Evteno DAW");
+        return Value(Path.Combine(Keys, "run"), "Evteno DAW");
     }
 
     private static bool Answers()

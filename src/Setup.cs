@@ -67,7 +67,7 @@ internal static class Setup
         // below still decides.
         try
         {
-            HttpWebRequest req = (HttpWebRequest)WebRequest.Create("http://127.0.0.1:5370/api/quit");
+            WebRequest req = WebRequest.Create("http://127.0.0.1:5370/api/quit");
             req.Method = "POST"; req.Headers.Add("X-Evteno", "1"); req.ContentType = "application/json";
             req.Timeout = 2500;
             byte[] b = Encoding.UTF8.GetBytes("{}");

@@ -109,14 +109,14 @@ internal static class Setup
         try { t = Type.GetTypeFromProgID("WScript.Shell"); }
         catch (NotImplementedException) { t = Type.GetType("WScript.Shell"); }
         object shell = Activator.CreateInstance(t);
-        object sc = t.InvokeMember("CreateShortcut", System.Reflection.BindingFlags.InvokeMethod, null, shell, new object[] { path });
+        object sc = t.InvokeMember("CreateShortcut", BindingFlags.InvokeMethod, null, shell, new object[] { path });
         Type s = sc.GetType();
-        s.InvokeMember("TargetPath", System.Reflection.BindingFlags.SetProperty, null, sc, new object[] { target });
-        s.InvokeMember("Arguments", System.Reflection.BindingFlags.SetProperty, null, sc, new object[] { args });
-        s.InvokeMember("WorkingDirectory", System.Reflection.BindingFlags.SetProperty, null, sc, new object[] { Path.GetDirectoryName(target) });
-        s.InvokeMember("IconLocation", System.Reflection.BindingFlags.SetProperty, null, sc, new object[] { target + ",0" });
-        s.InvokeMember("Description", System.Reflection.BindingFlags.SetProperty, null, sc, new object[] { "Evteno DAW – thu âm làm chung từ xa, real time" });
-        s.InvokeMember("Save", System.Reflection.BindingFlags.InvokeMethod, null, sc, null);
+        s.InvokeMember("TargetPath", BindingFlags.SetProperty, null, sc, new object[] { target });
+        s.InvokeMember("Arguments", BindingFlags.SetProperty, null, sc, new object[] { args });
+        s.InvokeMember("WorkingDirectory", BindingFlags.SetProperty, null, sc, new object[] { Path.GetDirectoryName(target) });
+        s.InvokeMember("IconLocation", BindingFlags.SetProperty, null, sc, new object[] { target + ",0" });
+        s.InvokeMember("Description", BindingFlags.SetProperty, null, sc, new object[] { "Evteno DAW – thu âm làm chung từ xa, real time" });
+        s.InvokeMember("Save", BindingFlags.InvokeMethod, null, sc, null);
     }
 
     private static int Install(bool quiet)

@@ -100,7 +100,7 @@ internal static class Setup
         }
     }
 
-    // Tạo lối tắt IShellLink qua WScript.Shell (có sẵn trên Windows, không cần referencia COM)
+    // Tạo lối tắt IShellLink qua WScript.Shell (có sẵn trên Windows, không cần tham chiếu COM)
     private static void Lnk(string path, string target, string args)
     {
         // Late-bound through the ProgID, so no COM interop reference is needed.
